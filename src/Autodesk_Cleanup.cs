@@ -22,7 +22,7 @@ namespace CleanupApp {
         /// Base64 that fails to decode.
         /// </summary>
         [STAThread] private static int Main(string[] args) {
-            Directory.SetCurrentDirectory(Environment.SystemDirectory);
+            if (Environment.SystemDirectory.Length > 0) Directory.SetCurrentDirectory(Environment.SystemDirectory);
             // Pin this process to %WINDIR%\System32 and reset PSModulePath
             // to the system module folder, so that a per-user module path
             // is not inherited when running elevated.
