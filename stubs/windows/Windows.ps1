@@ -55,6 +55,13 @@ function Start-Process {
     $process
 }
 
+# Windows joins its paths with a backslash.
+function Join-Path {
+    param([Parameter(Position = 0)][string]$Path, [Parameter(Position = 1)][string]$ChildPath)
+    if ($Path -notmatch '^[A-Za-z]+:') { return Microsoft.PowerShell.Management\Join-Path $Path $ChildPath }
+    $Path.TrimEnd('\') + '\' + $ChildPath.TrimStart('\')
+}
+
 function __MachinePath([string]$path) {
     $ExecutionContext.SessionState.Path.GetUnresolvedProviderPathFromPSPath($path).Replace('\', '/')
 }
