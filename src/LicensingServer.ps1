@@ -31,7 +31,7 @@ function Invoke-AdskLicenseServer {
     $server = @(Get-AdskLicenseServers | Where-Object { $_.Name -eq $Name -and $_.Target -eq $ExpectedTarget })
     if ($server.Count -ne 1) { throw 'Служба сервера лицензий изменилась. Обновите список.' }
     if ($server[0].Issue) { throw "Службой $Name нельзя управлять: $($server[0].Issue)" }
-    Notify "$Action службы $Name…"
+    Notify "$(@{ Start = 'Запуск'; Stop = 'Остановка'; Restart = 'Перезапуск' }[$Action]) службы $Name…"
     switch ($Action) {
         'Start' { Start-Service -Name $Name }
         'Stop' { Stop-Service -Name $Name -Force }

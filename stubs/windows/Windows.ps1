@@ -105,33 +105,6 @@ function Get-ItemProperty {
     }
 }
 
-function Set-ItemProperty {
-    [CmdletBinding()]
-    param([Parameter(Position = 0, ValueFromPipelineByPropertyName)][Alias('PSPath')][string]$Path, [Parameter(Position = 1)][string]$Name,
-        [Parameter(Position = 2)]$Value, [string]$Type)
-    $keys = __Keys $Path
-    if ($null -eq $keys) { Microsoft.PowerShell.Management\Set-ItemProperty -Path $Path -Name $Name -Value $Value; return }
-    foreach ($key in $keys) { $values = __ReadValues $key; $values[$Name] = $Value; __WriteValues $key $values }
-}
-
-function New-ItemProperty {
-    [CmdletBinding()]
-    param([Parameter(Position = 0)][string]$Path, [Parameter(Position = 1)][string]$Name, $Value, [string]$PropertyType, [switch]$Force)
-    Set-ItemProperty -Path $Path -Name $Name -Value $Value
-}
-
-function Remove-ItemProperty {
-    [CmdletBinding()]
-    param([Parameter(Position = 0, ValueFromPipelineByPropertyName)][Alias('PSPath')][string]$Path, [Parameter(Position = 1)][string[]]$Name)
-    $keys = __Keys $Path
-    if ($null -eq $keys) { Microsoft.PowerShell.Management\Remove-ItemProperty -Path $Path -Name $Name; return }
-    foreach ($key in $keys) {
-        $values = __ReadValues $key
-        foreach ($one in $Name) { if ($values.Contains($one)) { $values.Remove($one) } else { Write-Error "Property $one does not exist at path $Path." } }
-        __WriteValues $key $values
-    }
-}
-
 # A key's values file is hidden, which Remove-Item leaves in place unless forced.
 function Remove-Item {
     [CmdletBinding()]
@@ -202,13 +175,6 @@ function Restart-Service {
     [CmdletBinding()]
     param([Parameter(Position = 0)][string]$Name, [switch]$Force)
     Stop-Service -Name $Name; Start-Service -Name $Name
-}
-
-function Set-Service {
-    [CmdletBinding()]
-    param([Parameter(Position = 0)][string]$Name, [string]$StartupType)
-    $service = __Service $Name
-    $service.StartMode = @{ Automatic = 'Auto'; Manual = 'Manual'; Disabled = 'Disabled' }[$StartupType]; __SaveService $service
 }
 
 function New-Service {
