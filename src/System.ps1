@@ -48,10 +48,7 @@ function Stop-NlmStep($Step) {
 
 function Remove-ServiceStep($Step) {
     if (-not (Get-Service -Name $Step.Service -ErrorAction SilentlyContinue)) { return 'Службы уже нет.' }
-    Stop-Service -Name $Step.Service -Force
-    $output = sc.exe delete $Step.Service
-    if ($LASTEXITCODE -ne 0) { throw "sc.exe delete: $output" }
-    'Остановлена и удалена.'
+    Remove-AdskService $Step.Service
 }
 
 function Get-DiskCheckStep {
