@@ -70,7 +70,7 @@ namespace CleanupApp {
                 }
             }
             string mode = "home";
-            string nlmTicket = "", alsTicket = "";
+            string serviceName = "", serviceTarget = "";
             if (args.Length != 0) {
                 // Each operation fixes the argument count. An action needs exactly 3 arguments,
                 // Start/Stop/Restart needs 5, and lmtools or first-start-nlm needs 4. Any other
@@ -95,26 +95,26 @@ namespace CleanupApp {
                 mode = args[2];
                 // For first-start-nlm the fourth argument is stored exactly as given, without
                 // Base64 decoding.
-                if (firstStartArgs) alsTicket = args[3];
+                if (firstStartArgs) serviceTarget = args[3];
                 if (serviceArgs || lmtoolsArgs) {
                     // Operation values arrive Base64-encoded after the
                     // elevation marker, the user's SID and the operation name.
                     try {
-                        // For service operations args[3] fills nlmTicket and args[4] fills
-                        // alsTicket; for lmtools args[3] fills alsTicket. Only invalid Base64 is
-                        // rejected, since bytes that are not valid UTF-8 are replaced rather than
-                        // raising an error.
-                        if (serviceArgs) nlmTicket = Encoding.UTF8.GetString(
+                        // For service operations args[3] fills serviceName and args[4] fills
+                        // serviceTarget; for lmtools args[3] fills serviceTarget. Only invalid
+                        // Base64 is rejected, since bytes that are not valid UTF-8 are replaced
+                        // rather than raising an error.
+                        if (serviceArgs) serviceName = Encoding.UTF8.GetString(
                             Convert.FromBase64String(args[3]));
-                        alsTicket = Encoding.UTF8.GetString(Convert.FromBase64String(
+                        serviceTarget = Encoding.UTF8.GetString(Convert.FromBase64String(
                             args[serviceArgs ? 4 : 3]));
                     } catch (FormatException) { return 2; }
                 }
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            // In home mode both tickets stay empty strings.
-            Application.Run(new MainWindow(mode, nlmTicket, alsTicket));
+            // In home mode both values stay empty strings.
+            Application.Run(new MainWindow(mode, serviceName, serviceTarget));
             return 0;
         }
     }
