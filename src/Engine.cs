@@ -114,10 +114,9 @@ namespace CleanupApp
                         catch (AbandonedMutexException) { owned = true; }
                         if (!owned) throw new InvalidOperationException("Очистка уже выполняется в другом окне.");
                     }
-                    EventHandler<DataAddedEventArgs> warningHandler = null;
                     using (PowerShell ps = PowerShell.Create())
                     {
-                        ps.Streams.Warning.DataAdded += warningHandler = (sender, e) =>
+                        ps.Streams.Warning.DataAdded += (sender, e) =>
                         {
                             if (log != null) log("Внимание: " + ps.Streams.Warning[e.Index].Message);
                         };
