@@ -12,7 +12,7 @@ namespace CleanupApp
     public static class RegistryClock
     {
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-        private static extern int RegQueryInfoKeyW(SafeRegistryHandle key, IntPtr a, IntPtr b, IntPtr c, IntPtr d, IntPtr e, IntPtr f, IntPtr g, IntPtr h, IntPtr i, IntPtr j, out long stamp);
+        private static extern int RegQueryInfoKeyW(SafeRegistryHandle key, IntPtr keyClass, IntPtr classLength, IntPtr reserved, IntPtr subKeys, IntPtr maxSubKeyLength, IntPtr maxClassLength, IntPtr values, IntPtr maxValueNameLength, IntPtr maxValueLength, IntPtr securityDescriptorLength, out long stamp);
 
         public static DateTime LastWrite(Microsoft.Win32.RegistryKey key)
         {
