@@ -191,15 +191,15 @@ namespace CleanupApp {
             scan.Enabled = checkRestart.Enabled = !busy;
             // Phase 15 rows are the per-profile uninstall stage. Clean runs them only without
             // administrator rights.
-            bool hasCleanup = plan.Any(row => Engine.Phase(row) == 15);
-            bool hasGroup = plan.Any(row => Engine.Phase(row) > 10 && Engine.Phase(row) < 95);
+            bool hasProfileStage = plan.Any(row => Engine.Phase(row) == 15);
+            bool hasRemovalStep = plan.Any(row => Engine.Phase(row) > 10 && Engine.Phase(row) < 95);
             bool blockedRemote = plan.Any(row => Engine.Field(row, "Kind") == "ProductOtherUser");
             // Apply needs at least one real removal step (phases 11–94). It is blocked by installs
             // in another profile, and an elevated window may not run a plan that contains the
             // per-profile stage.
-            apply.Enabled = !busy && hasGroup && !blockedRemote && (!Engine.Admin || !hasCleanup);
+            apply.Enabled = !busy && hasRemovalStep && !blockedRemote && (!Engine.Admin || !hasProfileStage);
             apply.Text = plan.Length == 0 ? "Удалить по плану…" : Engine.Admin ? "Удалить Autodesk…"
-                : hasCleanup ? "Удалить из моего профиля…" : "Продолжить с правами администратора";
+                : hasProfileStage ? "Удалить из моего профиля…" : "Продолжить с правами администратора";
             fix.Text = Engine.Admin ? "Исправить маркер…" : "Продолжить с правами администратора";
             fix.Enabled = !busy && report != null && Engine.Field(report, "Ready") == "True";
             UpdateLicenseButtons();
@@ -262,9 +262,9 @@ namespace CleanupApp {
                 string child = "--elevated " + Engine.Sid + " " + action + (extraArgs.Length > 0 ? " " + extraArgs : "");
                 var info = new ProcessStartInfo(Application.ExecutablePath, child) { UseShellExecute = true, Verb = "runas", WorkingDirectory = Environment.SystemDirectory };
                 busy = true; UpdateButtons();
-                using (var current = Process.Start(info)) {
+                using (var process = Process.Start(info)) {
                     Hide();
-                    await Task.Run(() => { current.WaitForExit(); });
+                    await Task.Run(() => { process.WaitForExit(); });
                 }
                 InvalidatePlans(); done = true;
             } catch (System.ComponentModel.Win32Exception error) {
@@ -283,11 +283,11 @@ namespace CleanupApp {
         /// rights and phase 15, it refuses, because that stage must run in the user's own profile.
         /// </summary>
         async Task Clean() {
-            var system = Array.Exists(plan, row => Engine.Phase(row) == 15);
-            if (Engine.Admin && system) {
+            var hasProfileStage = Array.Exists(plan, row => Engine.Phase(row) == 15);
+            if (Engine.Admin && hasProfileStage) {
                 MessageBox.Show(this, "Продукт в вашем профиле использует пользовательский деинсталлятор. Откройте утилиту обычным двойным щелчком для первого этапа.", Text); return;
             }
-            if (!Engine.Admin && !system) { await Elevate("cleanup", ""); return; }
+            if (!Engine.Admin && !hasProfileStage) { await Elevate("cleanup", ""); return; }
             string message = Engine.Admin ? "Удалить все перечисленные продукты и компоненты Autodesk, очистить остатки и проверить диск?"
                 : "Удалить Autodesk из текущего профиля штатным деинсталлятором? После этого Windows запросит права для системного этапа.";
             if (Engine.Admin && Array.Exists(plan, row => Engine.Field(row, "Kind") == "NlmStop"))
