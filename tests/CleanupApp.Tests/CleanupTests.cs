@@ -73,7 +73,7 @@ namespace CleanupApp.Tests
             using (var machine = Layout())
             {
                 PSObject[] results = machine.Run("user", machine.Run("preview"));
-                Assert.Equal(new[] { "Autodesk Viewer" }, results.Select(row => Machine.Field(row, "Name")));
+                Assert.Equal(new[] { "Autodesk Viewer" }, results.Select(row => Engine.Field(row, "Name")));
                 Assert.False(machine.Exists(UserUninstall));
                 Assert.True(machine.Exists(Machine.Uninstall + "{F1}"));
                 Assert.Equal("Running", machine.ServiceState("FlexSvc"));
@@ -89,7 +89,7 @@ namespace CleanupApp.Tests
                     "UninstallString", @"C:\Program Files\Autodesk\Broken\uninstall.exe /quiet");
                 machine.File(@"C:\Program Files\Autodesk\Broken\uninstall.exe", "#!/bin/sh\nexit 1\n", true);
                 PSObject[] results = machine.Run("system", machine.Run("preview"));
-                Assert.StartsWith("Ошибка", Machine.Field(results[0], "Result"));
+                Assert.StartsWith("Ошибка", Engine.Field(results[0], "Result"));
                 Assert.Contains(machine.Log, line => line.StartsWith("Внимание: Autodesk Broken") && line.Contains("кодом 1"));
                 Assert.False(machine.Exists(@"C:\Program Files\Autodesk"));
                 Assert.True(machine.Exists(Machine.Uninstall + "Broken"));

@@ -48,7 +48,7 @@ namespace CleanupApp.Tests
 
         static string[] Selection(Machine machine, string component)
         {
-            return machine.Run("license-inventory").Where(row => Machine.Field(row, "Component") == component).Select(row => Machine.Field(row, "SelectionId")).ToArray();
+            return machine.Run("license-inventory").Where(row => Engine.Field(row, "Component") == component).Select(row => Engine.Field(row, "SelectionId")).ToArray();
         }
 
         [Fact]
@@ -131,10 +131,10 @@ namespace CleanupApp.Tests
             using (var machine = Installed())
             {
                 Server(machine, "Stopped");
-                PSObject server = machine.Run("license-inventory").Single(row => Machine.Field(row, "Component") == "");
-                Assert.Equal("Stopped", Machine.Field(server, "State"));
-                Assert.Equal("", Machine.Field(server, "Issue"));
-                machine.Run("license-service", Table("Name", "FlexSvc", "Target", Machine.Field(server, "Target").ToUpperInvariant(), "Action", "Start"));
+                PSObject server = machine.Run("license-inventory").Single(row => Engine.Field(row, "Component") == "");
+                Assert.Equal("Stopped", Engine.Field(server, "State"));
+                Assert.Equal("", Engine.Field(server, "Issue"));
+                machine.Run("license-service", Table("Name", "FlexSvc", "Target", Engine.Field(server, "Target").ToUpperInvariant(), "Action", "Start"));
                 Assert.Equal("Running", machine.ServiceState("FlexSvc"));
             }
         }
@@ -166,8 +166,8 @@ namespace CleanupApp.Tests
                 machine.Run("first-start-nlm", Table("Path", found[0].ToString()));
                 Assert.Equal("Running", machine.ServiceState("AdskNlmServer"));
                 Assert.Equal(NetworkLicense, File.ReadAllText(machine.Local(Nlm + "adsk_server.lic")));
-                PSObject server = machine.Run("license-inventory").Single(row => Machine.Field(row, "Name") == "AdskNlmServer");
-                Assert.Equal("", Machine.Field(server, "Issue"));
+                PSObject server = machine.Run("license-inventory").Single(row => Engine.Field(row, "Name") == "AdskNlmServer");
+                Assert.Equal("", Engine.Field(server, "Issue"));
             }
         }
 

@@ -97,8 +97,6 @@ namespace CleanupApp.Tests
             }
         }
 
-        internal static string Field(PSObject row, string name) { return Engine.Field(row, name); }
-
         public void Dispose()
         {
             try { Directory.Delete(Root, true); } catch (IOException) { }

@@ -49,13 +49,13 @@ namespace CleanupApp.Tests
             using (var machine = StaleMarker())
             {
                 var report = machine.Run("diagnose")[0];
-                Assert.Equal("True", Machine.Field(report, "Ready"));
-                machine.Run("repair", long.Parse(Machine.Field(report, "Stamp")));
+                Assert.Equal("True", Engine.Field(report, "Ready"));
+                machine.Run("repair", long.Parse(Engine.Field(report, "Stamp")));
                 Assert.False(machine.Exists(Marker));
                 Assert.True(machine.Exists(Path.GetDirectoryName(Marker)));
                 string backup = machine.Log.Single(line => line.StartsWith("Резервная копия маркера: ")).Split(new[] { ": " }, 2, StringSplitOptions.None)[1];
                 Assert.Contains(@"[HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired]", File.ReadAllText(machine.Local(backup)));
-                Assert.Equal("Absent", Machine.Field(machine.Run("diagnose")[0], "State"));
+                Assert.Equal("Absent", Engine.Field(machine.Run("diagnose")[0], "State"));
             }
         }
 
@@ -64,7 +64,7 @@ namespace CleanupApp.Tests
         {
             using (var machine = StaleMarker())
             {
-                long stamp = long.Parse(Machine.Field(machine.Run("diagnose")[0], "Stamp"));
+                long stamp = long.Parse(Engine.Field(machine.Run("diagnose")[0], "Stamp"));
                 var error = Assert.ThrowsAny<Exception>(() => machine.Run("repair", stamp + 1));
                 Assert.Contains("Маркер изменился", error.Message);
                 Assert.True(machine.Exists(Marker));
