@@ -13,16 +13,17 @@ function Get-AdskLicensingProducts([string]$Component) {
 
 function Get-AdskLicensingPackageTargets {
     param([ValidateSet('NLM', 'ALS+NLM')][string]$Mode, [object[]]$Servers = @())
-    foreach ($component in @('NLM') + @(if ($Mode -eq 'ALS+NLM') { 'ALS' })) {
+    $products = @(foreach ($component in @('NLM') + @(if ($Mode -eq 'ALS+NLM') { 'ALS' })) {
         foreach ($entry in Get-AdskLicensingProducts $component) {
             $target = if ($entry.InstallLocation) { $entry.InstallLocation } else { $entry.UninstallString }
             [pscustomobject]@{ Name = $entry.DisplayName; Target = $target; Component = $component; Kind = 'Product'; SelectionId = $entry.PSChildName }
         }
-    }
+    })
+    $products
     foreach ($server in $Servers) {
         [pscustomobject]@{ Name = $server.DisplayName; Target = $server.Target; Component = 'NLM'; Kind = 'Service'; SelectionId = "service:$($server.Name)" }
     }
-    if ($Mode -eq 'ALS+NLM' -and -not (Get-AdskLicensingProducts 'ALS')) {
+    if ($Mode -eq 'ALS+NLM' -and $products.Component -notcontains 'ALS') {
         foreach ($service in Get-CimInstance -ClassName Win32_Service | Where-Object Name -eq $script:AlsServiceName) {
             [pscustomobject]@{ Name = $service.DisplayName; Target = (Get-ServiceBinary $service.PathName); Component = 'ALS'; Kind = 'Service'; SelectionId = "service:$($service.Name)" }
         }
